@@ -259,10 +259,10 @@ namespace PelviMex.BatteryChecker.Uninstaller {
             System.Collections.Generic.List<string> issues = new System.Collections.Generic.List<string>();
 
             if (!Paths.StopProgram()) issues.Add("program nije mogao da se zaustavi");
+            string exe = Paths.FindExe();
             if (!Paths.RemoveAutostart()) issues.Add("automatsko pokretanje");
 
             // exeDir stays empty when no exe is found, which also rules out removing its folder.
-            string exe = Paths.FindExe();
             string exeDir = "";
             if (!string.IsNullOrEmpty(exe)) {
                 exeDir = Path.GetDirectoryName(exe);
@@ -313,8 +313,8 @@ namespace PelviMex.BatteryChecker.Uninstaller {
             foreach (string a in args)
                 if (string.Equals(a, "/silent", StringComparison.OrdinalIgnoreCase)) {
                     Paths.StopProgram();
-                    Paths.RemoveAutostart();
                     string exe = Paths.FindExe();
+                    Paths.RemoveAutostart();
                     if (!string.IsNullOrEmpty(exe)) Paths.DeleteFile(exe);
                     Paths.DeleteDir(Paths.ConfigDir);
                     Paths.SelfDelete("");
