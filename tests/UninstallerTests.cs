@@ -61,11 +61,6 @@ namespace PelviMex.BatteryChecker.Uninstaller.Tests {
         private static Control Find(Form f, string text) {
             return f.Controls.Cast<Control>().Single(c => c.Text == text);
         }
-        private static string Status(Form f) {
-            // The status label is the one placed just above the buttons.
-            Control go = Find(f, "Deinstaliraj");
-            return f.Controls.OfType<Label>().Where(l => l.Top < go.Top).OrderBy(l => l.Top).Last().Text;
-        }
 
         [Fact]
         public void WindowListsTheProgramAsFoundOnlyWhenTheRunValuePointsAtIt() {
@@ -115,7 +110,8 @@ namespace PelviMex.BatteryChecker.Uninstaller.Tests {
             try {
                 using (MainForm f = Shown()) {
                     ((Button)Find(f, "Deinstaliraj")).PerformClick();
-                    Assert.StartsWith("Nije uklonjeno: podešavanja.", Status(f));
+                    Label status = f.Controls.OfType<Label>().Single(l => l.Text.StartsWith("Nije uklonjeno: podešavanja. "));
+                    Assert.Equal(Brand.Red, status.ForeColor);
                     Control go = Find(f, "Deinstaliraj");
                     Assert.True(go.Visible && go.Enabled);
                 }
