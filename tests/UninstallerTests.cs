@@ -133,9 +133,12 @@ namespace PelviMex.BatteryChecker.Uninstaller.Tests {
 
         private static string Here([CallerFilePath] string file = "") { return file; }
 
-        [Fact]
-        public void SilentModeRemovesTheAppThenItself() {
-            string self = Path.Combine(_dir, "Uninstall.exe");
+        [Theory]
+        [InlineData("")]
+        [InlineData("elsewhere")]
+        public void SilentModeRemovesTheAppThenItself(string sub) {
+            // From a folder of its own, the uninstaller finds the app only through the Run value.
+            string self = Path.Combine(Directory.CreateDirectory(Path.Combine(_dir, sub)).FullName, "Uninstall.exe");
             File.Copy(typeof(Paths).Assembly.Location, self);
             ProcessStartInfo psi = new ProcessStartInfo("mono", "\"" + self + "\" /silent") { UseShellExecute = false };
             // stubs/ (cmd.exe) goes on the child's PATH alone: inside the test host SelfDelete would hit the testhost.
