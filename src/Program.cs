@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
@@ -256,7 +257,7 @@ namespace PelviMex.BatteryChecker.Uninstaller {
             // Lets the status text repaint before the blocking work below runs on the UI thread.
             Application.DoEvents();
 
-            System.Collections.Generic.List<string> issues = new System.Collections.Generic.List<string>();
+            List<string> issues = new List<string>();
 
             if (!Paths.StopProgram()) issues.Add("program nije mogao da se zaustavi");
             string exe = Paths.FindExe();
